@@ -91,14 +91,14 @@ public sealed class PriledexLease : IDisposable {
       using(SafeFileHandle copy=new SafeFileHandle(h.DangerousGetHandle(),false)) using(FileStream s=new FileStream(copy,FileAccess.Write)){ var b=Encoding.ASCII.GetBytes(text); s.Write(b,0,b.Length); s.Flush(true); }
       byte[] bytes=Encoding.Unicode.GetBytes(Path.Combine(channel,name));
       // FILE_RENAME_INFO layout: the flag at offset 0 stays zero, so an existing target is never
-      // replaced. The root handle sits at tail and the name length at name_offset. On 64-bit that
-      // is 8, 16 and 20; for a 10-character path, size = 20 + 20 + 2 = 42, with the last two zero
-      // bytes as terminator.
-      int tail=IntPtr.Size==8?IntPtr.Size:4; int name_offset=tail+IntPtr.Size; int length_offset=name_offset+4; int size=length_offset+bytes.Length+2;
+      // replaced. The root handle sits at rootOffset, the name length at lengthOffset and the name at
+      // nameOffset: on 64-bit 8, 16 and 20. For a 10-character path, size = 20 + 20 + 2 = 42, with
+      // the last two zero bytes as terminator.
+      int rootOffset=IntPtr.Size; int lengthOffset=rootOffset+IntPtr.Size; int nameOffset=lengthOffset+4; int size=nameOffset+bytes.Length+2;
       IntPtr p=Marshal.AllocHGlobal(size);
       try{
         for(int i=0;i<size;i++) Marshal.WriteByte(p,i,0);
-        Marshal.WriteIntPtr(p,tail,IntPtr.Zero); Marshal.WriteInt32(p,name_offset,bytes.Length); Marshal.Copy(bytes,0,IntPtr.Add(p,length_offset),bytes.Length);
+        Marshal.WriteIntPtr(p,rootOffset,IntPtr.Zero); Marshal.WriteInt32(p,lengthOffset,bytes.Length); Marshal.Copy(bytes,0,IntPtr.Add(p,nameOffset),bytes.Length);
         // Class 3 renames the open temp file in place. Errors 32 and 33 (sharing or lock
         // conflicts) are retried up to 200 times at 25 ms, about 5 s; any other error fails at
         // once.
