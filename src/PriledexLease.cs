@@ -9,7 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32.SafeHandles;
 public sealed class PriledexLease : IDisposable {
-  [StructLayout(LayoutKind.Sequential)] struct Info { public uint Attr; public System.Runtime.InteropServices.ComTypes.FILETIME C,A,W; public uint Vol,High,Low,Links,IndexHigh,IndexLow; }
+  [StructLayout(LayoutKind.Sequential)] struct Info { public uint Attr; public System.Runtime.InteropServices.ComTypes.FILETIME C,A,W; public uint Vol,SizeHigh,SizeLow,Links,IndexHigh,IndexLow; }
   [DllImport("kernel32.dll", SetLastError=true, CharSet=CharSet.Unicode)] static extern SafeFileHandle CreateFile(string p, uint a, uint s, IntPtr sec, uint creation, uint flags, IntPtr t);
   [DllImport("kernel32.dll", SetLastError=true)] static extern bool GetFileInformationByHandle(SafeFileHandle h, out Info i);
   [DllImport("kernel32.dll", SetLastError=true, CharSet=CharSet.Unicode)] static extern uint GetFinalPathNameByHandle(SafeFileHandle h, StringBuilder p, uint size, uint flags);
@@ -53,7 +53,7 @@ public sealed class PriledexLease : IDisposable {
   public void Own(string token){
     owner=Open(Path.Combine(channel,"owner.txt"),0x80000000u,1u,3u,false); ownerInfo=Identity(owner);
     // The owner record must be at most 256 bytes before it is read.
-    if(ownerInfo.High!=0 || ownerInfo.Low>256){ owner.Dispose(); owner=null; throw new IOException("Owner record exceeds bound"); }
+    if(ownerInfo.SizeHigh!=0 || ownerInfo.SizeLow>256){ owner.Dispose(); owner=null; throw new IOException("Owner record exceeds bound"); }
     string s=ReadHandle(owner); string[] a=s.TrimEnd('\r','\n').Split('|');
     // The whole text must match the format, with an optional trailing CRLF. The second field must
     // equal the token exactly.
