@@ -134,7 +134,7 @@ public sealed class PriledexLease : IDisposable {
   /// before the directory is reopened for deletion.
   /// </summary>
   public void Finish(){ PrepareFinish(); DeleteHandle(finalOwner); finalOwner.Dispose(); finalOwner=null; dirs[dirs.Count-1].Dispose(); dirs.RemoveAt(dirs.Count-1);
-    using(SafeFileHandle h=Open(channel,0x00010000u,1u,3u,true)){ Info i=Identity(h); if(!Same(i,channelInfo)) throw new IOException("Channel identity changed"); DeleteHandle(h); }
+    using(SafeFileHandle h=Open(channel,0x00010000u,1u,3u,true)){ if(!Same(Identity(h),channelInfo)) throw new IOException("Channel identity changed"); DeleteHandle(h); }
   }
   public void ReleaseFiles(){ foreach(SafeFileHandle h in files) h.Dispose(); files.Clear(); }
   public void Dispose(){ ReleaseFiles(); if(input!=null){input.Dispose();input=null;} if(receipt!=null){receipt.Dispose();receipt=null;} if(finalOwner!=null){finalOwner.Dispose();finalOwner=null;} if(owner!=null){owner.Dispose();owner=null;} for(int i=dirs.Count-1;i>=0;i--)dirs[i].Dispose(); dirs.Clear(); }
